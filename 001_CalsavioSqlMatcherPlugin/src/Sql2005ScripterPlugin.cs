@@ -9,7 +9,7 @@ using Microsoft.SqlServer.Management.Common;
 using Microsoft.SqlServer.Management.Smo;
 using Calsavio.SqlMatcher.Interfaces;
 using System.Collections.Specialized;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Data;
 
 namespace Calsavio.SqlMatcher.Plugin
