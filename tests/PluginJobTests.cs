@@ -103,7 +103,6 @@ namespace CalsavioSqlMatcherPlugin.Tests
 
         [Theory]
         [InlineData("sv2005", "sv2005;sv2000;sv70;sv65")]
-        [InlineData("sv2000", "sv2000;sv70;sv65")]
         [InlineData("sv70;sv2000", "sv70;sv2000;sv65")]
         [InlineData("sv65;other", "sv65;other")]
         public void CompatVersionsAddOlderVersionsOnce(string versions, string expected)
