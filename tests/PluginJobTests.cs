@@ -1,5 +1,7 @@
 using System;
 using System.IO;
+using System.Reflection;
+using System.Runtime.Loader;
 using Calsavio.SqlMatcher.Interfaces;
 using Calsavio.SqlMatcher.Plugin;
 using Xunit;
@@ -27,6 +29,33 @@ namespace CalsavioSqlMatcherPlugin.Tests
             Sql2005ScripterPlugin plugin = startedPlugin();
             Assert.True(plugin.Active);
             Assert.False(plugin.ErrorOccurred());
+        }
+
+        /// <summary>
+        /// Loads the plug-in again where SMO's ConnectionInfo assembly is present but fails to load.
+        /// </summary>
+        private class FailingSmoLoadContext : AssemblyLoadContext
+        {
+            protected override Assembly Load(AssemblyName assemblyName)
+            {
+                if (assemblyName.Name == "Microsoft.SqlServer.ConnectionInfo")
+                {
+                    throw new FileLoadException("load failed", assemblyName.FullName);
+                }
+                return null;
+            }
+        }
+
+        [Fact]
+        public void StartDeactivatesWhenSmoFailsToLoad()
+        {
+            Assembly pluginAssembly = new FailingSmoLoadContext().LoadFromAssemblyPath(
+                typeof(Sql2005ScripterPlugin).Assembly.Location);
+            Type pluginType = pluginAssembly.GetType(typeof(Sql2005ScripterPlugin).FullName);
+            object plugin = Activator.CreateInstance(pluginType);
+            pluginType.GetMethod("Initialize").Invoke(plugin, null);
+            Assert.False((bool)pluginType.GetProperty("Active").GetValue(plugin));
+            Assert.NotEqual("", pluginType.GetProperty("ErrorMessage").GetValue(plugin));
         }
 
         [Fact]

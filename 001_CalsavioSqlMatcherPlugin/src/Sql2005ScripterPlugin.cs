@@ -69,7 +69,7 @@ namespace Calsavio.SqlMatcher.Plugin
                 fullExceptionText = "";
                 active = true;
             }
-            catch (System.IO.FileNotFoundException ex)
+            catch (System.Exception ex)
             {
                 fullExceptionText = ex.Message;
                 active = false;
@@ -117,6 +117,7 @@ namespace Calsavio.SqlMatcher.Plugin
                 try
                 {
                     debugInfo = "stage1";
+                    DisconnectDB();
                     sc = new ServerConnection();
 
                     debugInfo = "stage2";
