@@ -51,11 +51,12 @@ namespace CalsavioSqlMatcherPlugin.Tests
         {
             Assembly pluginAssembly = new FailingSmoLoadContext().LoadFromAssemblyPath(
                 typeof(Sql2005ScripterPlugin).Assembly.Location);
-            Type pluginType = pluginAssembly.GetType(typeof(Sql2005ScripterPlugin).FullName);
-            object plugin = Activator.CreateInstance(pluginType);
-            pluginType.GetMethod("Initialize").Invoke(plugin, null);
-            Assert.False((bool)pluginType.GetProperty("Active").GetValue(plugin));
-            Assert.NotEqual("", pluginType.GetProperty("ErrorMessage").GetValue(plugin));
+            // The interfaces come from the shared Calsavio assembly, so the host's calls reach this copy.
+            ISqlMatcherPlugin plugin = (ISqlMatcherPlugin)Activator.CreateInstance(
+                pluginAssembly.GetType(typeof(Sql2005ScripterPlugin).FullName));
+            plugin.Initialize();
+            Assert.False(plugin.Active);
+            Assert.NotEqual("", ((IProvidesErrorInfo)plugin).ErrorMessage);
         }
 
         [Fact]
