@@ -44,7 +44,7 @@ namespace Calsavio.SqlMatcher.Plugin
 
         public double Sequence
         {
-            get { return 1.0f; }
+            get { return 1.0; }
         }
 
         private bool active;
@@ -65,7 +65,7 @@ namespace Calsavio.SqlMatcher.Plugin
             {
                 //Try to load the database object- if it succeeds activate this plugin- otherwise, 
                 //deactivate it.
-                Assembly asm = Assembly.Load("Microsoft.SqlServer.ConnectionInfo, Version=9.0.242.0, Culture=neutral, PublicKeyToken=89845dcd8080cc91");
+                Assembly.Load("Microsoft.SqlServer.ConnectionInfo, Version=9.0.242.0, Culture=neutral, PublicKeyToken=89845dcd8080cc91");
                 fullExceptionText = "";
                 active = true;
             }
@@ -171,7 +171,7 @@ namespace Calsavio.SqlMatcher.Plugin
                 debugInfo = "stage15";
                 // Only the first two parts of the version are kept. For example, "9.00.1399.06"
                 // gives "9.00" for the display string.
-                string [] vers = server.Information.VersionString.ToString().Split('.');
+                string [] vers = server.Information.VersionString.Split('.');
                 string ver = vers[0] + "." + vers[1];
 
                 versionString = server.Information.Product + "  " +
@@ -401,7 +401,6 @@ namespace Calsavio.SqlMatcher.Plugin
             ClearExceptionText();
             try
             {
-                Guid Gd = System.Guid.NewGuid();
                 // This always uses Windows integrated security against the given instance,
                 // whatever was set through SetLoginSecure or ConnectDB. It also replaces the
                 // server field, so later list and script calls go to this instance.
@@ -411,7 +410,7 @@ namespace Calsavio.SqlMatcher.Plugin
 
                 StringCollection sc = new StringCollection();
                 sc.Add(databaseFilePath);
-                string gd = Gd.ToString();
+                string gd = System.Guid.NewGuid().ToString();
                 Database db = null;
                 bool needToDetach = true;
                 try
@@ -455,7 +454,6 @@ namespace Calsavio.SqlMatcher.Plugin
                 bool b = false;
                 try
                 {
-                    Transfer sqlTransfer = new Transfer();
                     if (db == null)
                     {
                         // When the attach succeeded, the new database is looked up by its GUID
@@ -574,7 +572,7 @@ namespace Calsavio.SqlMatcher.Plugin
             {
                 // Constructing an unconnected Server only tests that the SMO assemblies can be
                 // loaded. No connection is attempted.
-                Microsoft.SqlServer.Management.Smo.Server server = new Microsoft.SqlServer.Management.Smo.Server();
+                new Microsoft.SqlServer.Management.Smo.Server();
                 return true;
             }
             catch (Exception ex)
