@@ -345,9 +345,9 @@ namespace Calsavio.SqlMatcher.Plugin
                 {
                     try
                     {
-                        foreach (string ss in dbScript)
+                        foreach (string statement in dbScript)
                         {
-                            scripter.WriteLine(ss);
+                            scripter.WriteLine(statement);
                             // The separator follows every statement, including the last, so each
                             // statement runs as its own batch.
                             scripter.WriteLine(batchSeparator);
@@ -408,9 +408,9 @@ namespace Calsavio.SqlMatcher.Plugin
                 ServerConnection sConnection = new ServerConnection(BuiltInSqlConnection);
                 server = new Microsoft.SqlServer.Management.Smo.Server(sConnection);
 
-                StringCollection sc = new StringCollection();
-                sc.Add(databaseFilePath);
-                string gd = System.Guid.NewGuid().ToString();
+                StringCollection databaseFiles = new StringCollection();
+                databaseFiles.Add(databaseFilePath);
+                string guidName = System.Guid.NewGuid().ToString();
                 Database db = null;
                 bool needToDetach = true;
                 try
@@ -418,7 +418,7 @@ namespace Calsavio.SqlMatcher.Plugin
                     // The file is attached under a fresh GUID name so it cannot clash with an
                     // existing database name. The finally block below detaches it by that same
                     // name.
-                    server.AttachDatabase(gd, sc);
+                    server.AttachDatabase(guidName, databaseFiles);
                 }
                 catch (FailedOperationException ex)
                 {
@@ -451,16 +451,16 @@ namespace Calsavio.SqlMatcher.Plugin
                         throw;
                     }
                 }
-                bool b = false;
+                bool scripted = false;
                 try
                 {
                     if (db == null)
                     {
                         // When the attach succeeded, the new database is looked up by its GUID
                         // name.
-                        db = server.Databases[gd];
+                        db = server.Databases[guidName];
                     }
-                    b = scriptDatabase_Base(db, scriptFilePath, batchSeparator, CopyDefaults, CopyRules, CopyStoredProcedures,
+                    scripted = scriptDatabase_Base(db, scriptFilePath, batchSeparator, CopyDefaults, CopyRules, CopyStoredProcedures,
                         CopyTables, CopyTriggers, CopyUDDTs, CopyViews, CopyFunctions, CopyExtendedProps, SchemaQualify,
                         SQL2000Compatible, outputUnicode, databaseFilePath);
                 }
@@ -470,10 +470,10 @@ namespace Calsavio.SqlMatcher.Plugin
                     // finally block so it still happens when scripting throws.
                     if (needToDetach)
                     {
-                        server.DetachDatabase(gd, false);
+                        server.DetachDatabase(guidName, false);
                     }
                 }
-                return b;
+                return scripted;
             }
             catch (Exception ex)
             {
